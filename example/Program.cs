@@ -50,7 +50,7 @@ namespace Example
                 SettingAttribute setting = property.GetCustomAttribute<SettingAttribute>();
                 if (setting == null) { continue; }
                 if (property.PropertyType == typeof(Action)) { actions[setting.Name] = (Action)property.GetValue(null); }
-                else if (args.Contains(setting.Name)) { property.SetValue(null, true); }
+                else if (property.PropertyType == typeof(bool) && args.Contains(setting.Name)) { property.SetValue(null, true); }
             }
 
             Host host = new Host();
