@@ -17,8 +17,9 @@ public class NotificationTests : IDisposable
     {
         _host.Edit(s =>
         {
-            Host.Achievement(s, 0, id)["achieved"] = true;
-            Host.Achievement(s, 0, id)["unlockTime"] = 1785009999;
+            JToken achievement = Host.Achievement(s, 0, id);
+            achievement["achieved"] = true;
+            achievement["unlockTime"] = 1785009999;
         });
     }
 
