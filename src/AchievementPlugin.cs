@@ -32,8 +32,7 @@ namespace SteamAchievements
                 public string icon_base64 { get; set; }
 
                 /// <summary>
-                /// Ignore on defaults also drops a progress of exactly 0, so a zero-progress entry
-                /// arrives without the field.
+                /// The default of a nullable is null, so a progress of exactly 0 is still sent.
                 /// </summary>
                 [JsonProperty(NullValueHandling = NullValueHandling.Ignore, DefaultValueHandling = DefaultValueHandling.Ignore)]
                 public float? progress { get; set; }
@@ -166,8 +165,8 @@ namespace SteamAchievements
                         achievement.Progress = 0.0f;
                     }
 
-                    // The reply always reports progress 1.0 with reason request, whatever Progress
-                    // was set to above.
+                    // The reply reports the Progress set above with reason request, or 1.0 when no
+                    // type set one.
                     e.Client.SendJSON(new AchievementData
                     {
                         achievement = new AchievementData.Achievement
@@ -177,7 +176,7 @@ namespace SteamAchievements
                             description = achievement.Description,
                             icon_base64 = achievement.Base64Icon,
                             reason = AchievementData.Achievement.Reason.request,
-                            progress = 1.0f
+                            progress = achievement.Progress ?? 1.0f
                         }
                     });
                 }
@@ -299,8 +298,16 @@ namespace SteamAchievements
                 }
 
                 App.Logger.Info("Read latest achievement: {0}", _latest.Name);
-                // The Achievement object itself is broadcast here, not wrapped in AchievementData.
-                App.Socket.Broadcast(_latest);
+                App.Socket.Broadcast(new AchievementData
+                {
+                    achievement = new AchievementData.Achievement
+                    {
+                        id = _latest.InternalName,
+                        name = _latest.Name,
+                        description = _latest.Description,
+                        icon_base64 = _latest.Base64Icon
+                    }
+                });
 
                 if (StoreLatest)
                 {
@@ -313,16 +320,15 @@ namespace SteamAchievements
                 StoreRunningGame();
             }
 
-            // Game details come from _latest.Game, not from the current Info game ID, so if
-            // _latest was not refreshed above they describe the game of the last stored
-            // achievement.
+            // Game details describe the game Steam reports now, as in game replies.
+            Steam4NET.GameID_t gID = _steam.Info.m_gameID;
             App.Socket.Broadcast(new AchievementData
             {
                 game = new AchievementData.Game
                 {
-                    name = _latest.Game.GetName(),
-                    achievements = _latest.Game.GetAchievementCount(),
-                    achieved_achievements = _latest.Game.GetAchievedCount()
+                    name = gID.GetName(),
+                    achievements = gID.GetAchievementCount(),
+                    achieved_achievements = gID.GetAchievedCount()
                 }
             });
         }
@@ -357,8 +363,9 @@ namespace SteamAchievements
             File.WriteAllText(Path.Combine("Steam", "AchievementName.txt"), _latest.Name);
             File.WriteAllText(Path.Combine("Steam", "AchievementDescription.txt"), _latest.Description);
 
-            // The PNG is overwritten in place on every store, alongside the text files.
-            _latest.Icon.Save(Path.Combine("Steam", "AchievementIcon.png"));
+            // The PNG is overwritten in place on every store, alongside the text files; an
+            // achievement without an icon (none unlocked yet) writes none.
+            _latest.Icon?.Save(Path.Combine("Steam", "AchievementIcon.png"));
 
             // File.Create truncates, so Combined.json always holds just the latest game and
             // achievement; the id, progress and reason are left unset there.

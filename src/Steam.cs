@@ -334,9 +334,10 @@ namespace SteamAchievements
                     
                     // Load Stats page
                     HtmlDocument doc = new HtmlDocument();
-                    // Fetches the public stats page of this Steam id for the current app; a
-                    // network error here propagates out of the poller thread.
-                    doc.LoadHtml(wc.DownloadString(string.Format("http://steamcommunity.com/profiles/{0}/stats/{1}", sid.ConvertToUint64(), Info.m_gameID.m_nAppID)));
+                    // Fetches the public stats page of this Steam id for the current app; when it
+                    // can't be had, the next try comes after the usual wait.
+                    try { doc.LoadHtml(wc.DownloadString(string.Format("http://steamcommunity.com/profiles/{0}/stats/{1}", sid.ConvertToUint64(), Info.m_gameID.m_nAppID))); }
+                    catch (WebException) { Thread.Sleep(60000); continue; }
 
                     // Select achievements
                     XPathNodeIterator achievements = doc.CreateNavigator().Select("//div[@class=\"achieveTxt withProgress\"]");
@@ -455,8 +456,8 @@ namespace SteamAchievements
             // Stop callback thread
             CallbackDispatcher.StopDispatchThread(Pipe);
 
-            // With tracking off no poller thread exists, so there is nothing to stop.
-            if (!AchievementPlugin.TrackProgress) { return; }
+            // With tracking off at Start no poller thread exists, so there is nothing to stop.
+            if (_poller == null) { return; }
 
             _running = false;
             // Waits up to 1 s for the loop to notice _running, then aborts, since the loop may be

@@ -60,8 +60,8 @@ public class Host : IApplicationInterface, ISocket, ILogger, IClient, IDisposabl
     {
         Assert.True(Plugin.Init(this));
         Assert.True(Plugin.Enable());
-        Plugin.Start();
         _started = true;
+        Plugin.Start();
     }
 
     public void Stop()

@@ -79,13 +79,24 @@ public class NotificationTests : IDisposable
 
         JObject[] first = _host.WaitFor(b => true, 6, 2);
         Assert.Contains("Info: Current application changed; Orbit Rally", _host.Logs);
-        Assert.Equal("LIFTOFF", (string)first[0]["_id"]);
+        Assert.Equal("LIFTOFF", (string)first[0]["achievement"]?["id"]);
         Assert.Equal(new JObject { ["name"] = "Orbit Rally", ["achievements"] = 3, ["achieved_achievements"] = 1 }, first[1]["game"]);
 
-        _host.Edit(s => s["playing"] = 0);
+        _host.Edit(s => s["playing"] = 1001);
         JObject[] all = _host.WaitFor(b => true, 10, 3);
         Assert.Equal(3, all.Length);
-        Assert.NotNull(all[2]["game"]);
+        Assert.Equal("Lantern Keeper", (string)all[2]["game"]["name"]);
+    }
+
+    [Fact]
+    public void Store_latest_starts_in_a_game_with_nothing_unlocked()
+    {
+        _host.Edit(s => { s["playing"] = 1002; Host.Achievement(s, 1, "LIFTOFF")["achieved"] = false; });
+        AchievementPlugin.StoreLatest = true;
+        _host.Start();
+
+        Assert.Equal("Orbit Rally", File.ReadAllText("Steam/GameName.txt"));
+        Assert.False(File.Exists("Steam/AchievementIcon.png"));
     }
 
     [Fact]

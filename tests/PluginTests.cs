@@ -65,6 +65,7 @@ public class PluginTests : IDisposable
         JToken locked = _host.Send("{\"achievement\": \"LAMPLIGHTER\", \"type\": \"unachieved\"}")["achievement"];
         Assert.Equal("Lamplighter", (string)locked["name"]);
         Assert.Equal("request", (string)locked["reason"]);
+        Assert.Equal(0.0, (double)locked["progress"]);
         Assert.Equal(Color.FromArgb(128, 128, 128).ToArgb(), Icon(locked).GetPixel(10, 20).ToArgb());
     }
 

@@ -36,9 +36,30 @@ public class ProgressTests : IDisposable
         Assert.Equal(1500, (int)progress["max_value"]);
         Assert.InRange((double)progress["progress"], 0.86, 0.87);
 
-        object steam = typeof(AchievementPlugin).GetProperty("Steam", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
-        Thread poller = (Thread)steam.GetType().GetField("_poller", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(steam);
+        Thread poller = Poller();
+        AchievementPlugin.TrackProgress = false;
         _host.Stop();
         Assert.True(poller.Join(5000));
+    }
+
+    [Fact]
+    public void A_stats_page_that_cannot_be_had_leaves_the_poller_running()
+    {
+        TcpListener closed = new TcpListener(IPAddress.Loopback, 0);
+        closed.Start();
+        closed.Stop();
+        WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:" + ((IPEndPoint)closed.LocalEndpoint).Port);
+        AchievementPlugin.TrackProgress = true;
+
+        _host.Start();
+        Thread.Sleep(2000);
+
+        Assert.True(Poller().IsAlive);
+    }
+
+    private static Thread Poller()
+    {
+        object steam = typeof(AchievementPlugin).GetProperty("Steam", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+        return (Thread)steam.GetType().GetField("_poller", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(steam);
     }
 }
