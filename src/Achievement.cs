@@ -53,21 +53,21 @@ namespace SteamAchievements
                 // icon is returned.
                 if (_steam == null || _name == null) { return null; }
 
-                int i = 0;
+                int image = 0;
                 if (_steam.ClientInterfaces)
                 {
                     // An achievement with Progress below 1 gets the gray (locked) icon; null
                     // Progress or 1 gets the normal one.
-                    i = _steam._clientUserStats.GetAchievementIcon(_id, _name, (Progress != null && Progress < 1) ? EGetAchievementIcon.EGetAchievementIcon_Gray : EGetAchievementIcon.EGetAchievementIcon_Normal);
+                    image = _steam._clientUserStats.GetAchievementIcon(_id, _name, (Progress != null && Progress < 1) ? EGetAchievementIcon.EGetAchievementIcon_Gray : EGetAchievementIcon.EGetAchievementIcon_Normal);
                 }
                 else
                 {
-                    i = _steam._steamUserStats.GetAchievementIcon(_name);
+                    image = _steam._steamUserStats.GetAchievementIcon(_name);
                 }
 
                 // Image handle 0 means no icon is available, so _cached stays null and the next
                 // access asks Steam again.
-                if (i != 0)
+                if (image != 0)
                 {
                     uint width = 0;
                     uint height = 0;
@@ -76,31 +76,30 @@ namespace SteamAchievements
 
                     if (_steam.ClientInterfaces)
                     {
-                        _steam._clientUtils.GetImageSize(i, ref width, ref height);
+                        _steam._clientUtils.GetImageSize(image, ref width, ref height);
                         // Four bytes per pixel, for example a 64x64 icon needs 16384 bytes.
                         rgba = new byte[(int)(width * height) * 4];
-                        _steam._clientUtils.GetImageRGBA(i, rgba, rgba.Length);
+                        _steam._clientUtils.GetImageRGBA(image, rgba, rgba.Length);
                     }
                     else
                     {
-                        _steam._steamUtils.GetImageSize(i, ref width, ref height);
+                        _steam._steamUtils.GetImageSize(image, ref width, ref height);
                         rgba = new byte[(int)(width * height) * 4];
-                        _steam._steamUtils.GetImageRGBA(i, rgba, rgba.Length);
+                        _steam._steamUtils.GetImageRGBA(image, rgba, rgba.Length);
                     }
 
                     // Format32bppRgb has no alpha channel, so transparency in the RGBA data is
                     // dropped.
                     _cached = new Bitmap((int)width, (int)height, System.Drawing.Imaging.PixelFormat.Format32bppRgb);
-                    for (uint z = 0; z < width * height; z++)
+                    for (uint pixel = 0; pixel < width * height; pixel++)
                     {
-                        // Despite the names, row is the x coordinate and col the y; for width 64,
-                        // z = 130 gives pixel (2, 2).
-                        int row = (int)(z % width);
-                        int col = (int)(z / width);
+                        // Pixels run row by row; for width 64, pixel 130 is (2, 2).
+                        int x = (int)(pixel % width);
+                        int y = (int)(pixel / width);
 
                         // Only the R, G and B bytes are used; the fourth byte of each pixel is
                         // skipped.
-                        _cached.SetPixel(row, col, Color.FromArgb(rgba[z * 4], rgba[z * 4 + 1], rgba[z * 4 + 2]));
+                        _cached.SetPixel(x, y, Color.FromArgb(rgba[pixel * 4], rgba[pixel * 4 + 1], rgba[pixel * 4 + 2]));
                     }
                 }
 
