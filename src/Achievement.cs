@@ -135,8 +135,8 @@ namespace SteamAchievements
             if (_steam.ClientInterfaces)
             {
                 // The client interface takes a CGameID built from the app id alone.
-                Name = _steam._clientUserStats.GetAchievementDisplayAttribute((CGameID)(ulong)id.m_nAppID, name, "name", true);
-                Description = _steam._clientUserStats.GetAchievementDisplayAttribute((CGameID)(ulong)id.m_nAppID, name, "desc", true);
+                Name = _steam._clientUserStats.GetAchievementDisplayAttribute((CGameID)id.m_nAppID, name, "name", true);
+                Description = _steam._clientUserStats.GetAchievementDisplayAttribute((CGameID)id.m_nAppID, name, "desc", true);
             }
             else
             {
